@@ -158,16 +158,25 @@ namespace AlarmAgentTests
         public void YesOpensViewingPageWithCameraInSlotZeroAndHoldsLaterAlarms()
         {
             using (HostRun host = new HostRun())
-            using (TcpClient recorder = Connect())
             {
-                Send(recorder, 200, 3);
-                Assert.True(host.WaitFor(Dialog));
-                host.Type("yes");
-
-                Assert.True(host.WaitFor(ViewingPage));
+                using (TcpClient recorder = Connect())
+                {
+                    Send(recorder, 200, 3);
+                    Assert.True(host.WaitFor(Dialog));
+                    host.Type("yes");
+                    Assert.True(host.WaitFor(ViewingPage));
+                }
                 Assert.Equal(3, DVRRmtUtil.DVRRmtUtil.MCEShareGetIntValue(0, -1));
-                Send(recorder, 200, 3);
-                Settle();
+
+                // A further alarm, from a new connection while the page holds slot 0, is dropped
+                // and stays dropped when the page sets slot 0 back.
+                using (TcpClient recorder = Connect())
+                {
+                    Send(recorder, 200, 3);
+                    Settle();
+                    DVRRmtUtil.DVRRmtUtil.MCEShareSetIntValue(0, 0);
+                    Settle();
+                }
                 Assert.Equal(1, host.Count(Dialog));
             }
         }

@@ -164,6 +164,12 @@ namespace MediaCenter.DVRRmtAddIns
                                             // A read may return fewer than eight bytes; the rest
                                             // of the buffer then stays zero.
                                             int nBytes = stream.Read(readBytes, 0, 8);
+                                            // Zero bytes means the peer closed the connection, so
+                                            // the loop goes back to accepting.
+                                            if (nBytes == 0)
+                                            {
+                                                break;
+                                            }
                                             // While another part of the program holds a positive
                                             // camera value in slot 0, incoming headers are read
                                             // and dropped.
@@ -174,13 +180,7 @@ namespace MediaCenter.DVRRmtAddIns
 
                                             DVRRmtUtil.DVRRmtUtil.MCEShareSetIntValue(0, 0);
 
-                                            // Zero bytes means the peer closed the connection, so
-                                            // the loop goes back to accepting.
-                                            if (nBytes == 0)
-                                            {
-                                                break;
-                                            }
-                                            else if (nBytes > 0)
+                                            if (nBytes > 0)
                                             {
                                                 if (_remoterunning)
                                                 {
