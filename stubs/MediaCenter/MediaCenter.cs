@@ -138,10 +138,10 @@ namespace Microsoft.MediaCenter.AddIn
             output.WriteLine("{0} started; answer a dialog with ok, cancel, yes or no, end with quit.", addInType);
 
             string line;
-            while ((line = input.ReadLine()) != null && line.Trim() != "quit")
+            while ((line = input.ReadLine()) != null && (line = line.Trim()) != "quit")
             {
-                if (line.Trim().Length > 0)
-                    host.HostControl.Answer(line.Trim());
+                if (line.Length > 0)
+                    host.HostControl.Answer(line);
             }
             ((IAddInModule)addIn).Uninitialize();
             output.WriteLine("{0} uninitialized.", addInType);

@@ -94,10 +94,11 @@ namespace AlarmAgentTests
         /// <summary>Each test starts with sensor 3 enabled and linked to camera 2.</summary>
         public AlarmAgentTests()
         {
-            Settings(1 << 3, 3, 2);
+            Settings(1 << 3);
         }
 
-        static void Settings(int? enabledMask, int sensor, int camera)
+        /// <summary>Writes the enabled mask and links sensor 3 to camera 2; null leaves no settings.</summary>
+        static void Settings(int? enabledMask)
         {
             Registry.CurrentUser.DeleteSubKey("Software\\DVR4MCE", false);
             if (enabledMask == null)
@@ -105,7 +106,7 @@ namespace AlarmAgentTests
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\DVR4MCE"))
             {
                 key.SetValue("SENSORENABLEDMASK", enabledMask.Value, RegistryValueKind.DWord);
-                key.SetValue("SENSORCAMERA" + sensor, camera, RegistryValueKind.DWord);
+                key.SetValue("SENSORCAMERA3", 2, RegistryValueKind.DWord);
             }
         }
 
@@ -216,13 +217,13 @@ namespace AlarmAgentTests
         [Fact]
         public void NoDialogForDisabledSensorOrMissingSettings()
         {
-            Settings(1 << 4, 3, 2);
+            Settings(1 << 4);
             using (HostRun host = new HostRun())
             using (TcpClient recorder = Connect())
             {
                 Send(recorder, 200, 3);
                 Settle();
-                Settings(null, 3, 2);
+                Settings(null);
                 Send(recorder, 200, 3);
                 Settle();
                 Assert.Equal(0, host.Count(Dialog));
