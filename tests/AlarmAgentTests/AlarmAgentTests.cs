@@ -59,6 +59,7 @@ namespace AlarmAgentTests
         public bool Quit()
         {
             input.Add("quit");
+            input.CompleteAdding();
             return run.Result.Join(5000);
         }
 
@@ -66,7 +67,6 @@ namespace AlarmAgentTests
         {
             if (!input.IsAddingCompleted)
                 Quit();
-            input.CompleteAdding();
         }
 
         sealed class LineReader : TextReader
