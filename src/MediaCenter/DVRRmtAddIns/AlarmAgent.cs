@@ -80,7 +80,7 @@ namespace MediaCenter.DVRRmtAddIns
         {
             // The listener loop never returns on its own, so a background thread keeps it from
             // holding the process open.
-            System.Threading.Thread.CurrentThread.IsBackground = true;
+            Thread.CurrentThread.IsBackground = true;
             this.mcHost = host;
             this.DVRRemoteListen();
         }
@@ -115,7 +115,7 @@ namespace MediaCenter.DVRRmtAddIns
 
                 return nCameraMask;
             }
-            catch (System.Exception se)
+            catch (System.Exception)
             {
                 return -1;
             }
@@ -202,16 +202,16 @@ namespace MediaCenter.DVRRmtAddIns
                                                         MCECommandHeader sMCECMD;
                                                         // Little-endian 16-bit command. For example, bytes
                                                         // C8 00 give 200, the sensor alarm command.
-                                                        sMCECMD.wCommand = Convert.ToUInt16((int)readBytes[0] + readBytes[1] * 256);
+                                                        sMCECMD.wCommand = Convert.ToUInt16(readBytes[0] + readBytes[1] * 256);
                                                         sMCECMD.btCategory = readBytes[2];
                                                         sMCECMD.btAnswer = readBytes[3];
-                                                        sMCECMD.dwSize = Convert.ToUInt32((int)readBytes[4] + readBytes[5] * 256 + readBytes[6] * 65536 + readBytes[7] * 16777216);
+                                                        sMCECMD.dwSize = Convert.ToUInt32(readBytes[4] + readBytes[5] * 256 + readBytes[6] * 65536 + readBytes[7] * 16777216);
 
                                                         if (sMCECMD.wCommand == MCECMD_SENSORALARM)
                                                         {
                                                             // For an alarm, the answer byte carries the sensor
                                                             // number.
-                                                            int nCamera = GetCameraMaskOfSensor((int)sMCECMD.btAnswer);
+                                                            int nCamera = GetCameraMaskOfSensor(sMCECMD.btAnswer);
                                                             if (nCamera >= 0)
                                                             {
                                                                 string iconpath = Environment.ExpandEnvironmentVariables("%WINDIR%") + @"\ehome\camera.png";
@@ -244,7 +244,7 @@ namespace MediaCenter.DVRRmtAddIns
                                                                 this.mcHost.HostControl.Dialog("An alarm has occurred.\nDo you want to see live video?",
                                                                         sb.ToString(),
                                                                         rgButtons,
-                                                                        (int)5,
+                                                                        5,
                                                                         false,
                                                                         iconpath,
                                                                         new OnDialogCloseDelegate(this.OnButtonPress));
@@ -257,7 +257,7 @@ namespace MediaCenter.DVRRmtAddIns
                                                         }
 
                                                     }
-                                                    catch (Exception se)
+                                                    catch (Exception)
                                                     {
                                                     }
                                                 }
@@ -268,7 +268,7 @@ namespace MediaCenter.DVRRmtAddIns
                                             }
                                         }
                                     }
-                                    catch (Exception se)
+                                    catch (Exception)
                                     {
                                         break;
                                     }
