@@ -125,7 +125,6 @@ namespace MediaCenter.DVRRmtAddIns
             lock (this)
             {
                 int iPort = 2200;
-                string data = null;
 
                 try
                 {
@@ -152,7 +151,6 @@ namespace MediaCenter.DVRRmtAddIns
                                 //Accept TcpClient connection..
                                 TcpClient client = listener.AcceptTcpClient();
                                 NetworkStream stream = client.GetStream();
-                                data = "";
 
                                 while (!_stopListeningFlag)
                                 {
@@ -215,11 +213,6 @@ namespace MediaCenter.DVRRmtAddIns
                                                             if (nCamera >= 0)
                                                             {
                                                                 string iconpath = Environment.ExpandEnvironmentVariables("%WINDIR%") + @"\ehome\camera.png";
-
-                                                                char[] removechar = new char[20];
-                                                                string cameraName = new String(removechar);
-                                                                data = sMCECMD.btAnswer.ToString();
-                                                                data = data.Insert(0, "Sensor ");
 
                                                                 StringBuilder sb = new StringBuilder();
                                                                 DVRRmtUtil.DVRRmtUtil.MCEGetPositionName(nCamera, sb, 20);
@@ -296,9 +289,6 @@ namespace MediaCenter.DVRRmtAddIns
     
         public void NavigateDVRRemote()
         {
-            System.Guid guidActivationToken = new System.Guid(
-                "{DCF1041A-506E-4021-87F5-2F3C90BD14A7}");
-            
             // Nothing is opened when the remote viewer is already running; the pending camera is
             // then cleared by OnButtonPress.
             if (DVRRmtUtil.DVRRmtUtil.MCEIsRemoteRunning())
@@ -321,9 +311,6 @@ namespace MediaCenter.DVRRmtAddIns
         {
             if (iReturnValue == CANCELBUTTON)
             {
-                System.Guid guidActivationToken = new System.Guid(
-                    "{BFB4CD2F-2139-45B0-AB1C-E51A3EA68F89}");
-
                 NavigateDVRRemote();
             }
 
