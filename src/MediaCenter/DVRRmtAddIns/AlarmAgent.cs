@@ -309,7 +309,7 @@ namespace MediaCenter.DVRRmtAddIns
         /// </summary>
         public void OnButtonPress(int iReturnValue)
         {
-            if (iReturnValue == CANCELBUTTON)
+            if (iReturnValue == MB_YES)
             {
                 NavigateDVRRemote();
             }
