@@ -94,26 +94,26 @@ namespace MediaCenter.DVRRmtAddIns
         /// SENSORENABLEDMASK or the settings can't be read. For example, sensor 3 tests bit 8 of
         /// the mask and then reads SENSORCAMERA3.
         /// </summary>
-        private int GetCameraMaskOfSensor(int nSensor)
+        private int GetCameraOfSensor(int nSensor)
         {
             try
             {
                 RegistryKey regKeyDVRRmtSettings = Registry.CurrentUser.OpenSubKey("Software\\DVR4MCE", false);
 
-                int nCameraMask;
+                int nCamera;
                 // A missing key or value throws here and is reported as -1 by the catch below.
                 int nSensorMask = (int)regKeyDVRRmtSettings.GetValue("SENSORENABLEDMASK");
                 if ((nSensorMask & (1 << nSensor)) != 0)
                 {
                     String sCameraName = "SENSORCAMERA" + nSensor.ToString();
-                    nCameraMask = (int)regKeyDVRRmtSettings.GetValue(sCameraName);
+                    nCamera = (int)regKeyDVRRmtSettings.GetValue(sCameraName);
                 }
                 else
                 {
-                    nCameraMask = -1;
+                    nCamera = -1;
                 }
 
-                return nCameraMask;
+                return nCamera;
             }
             catch (System.Exception)
             {
@@ -209,7 +209,7 @@ namespace MediaCenter.DVRRmtAddIns
                                                         {
                                                             // For an alarm, the answer byte carries the sensor
                                                             // number.
-                                                            int nCamera = GetCameraMaskOfSensor(sMCECMD.btAnswer);
+                                                            int nCamera = GetCameraOfSensor(sMCECMD.btAnswer);
                                                             if (nCamera >= 0)
                                                             {
                                                                 string iconpath = Environment.ExpandEnvironmentVariables("%WINDIR%") + @"\ehome\camera.png";
