@@ -91,8 +91,8 @@ namespace MediaCenter.DVRRmtAddIns
 
         /// <summary>
         /// Returns the camera number linked to a sensor, or -1 when the sensor's bit is clear in
-        /// SENSORENABLEDMASK or the settings can't be read. For example, sensor 3 tests bit 8 of
-        /// the mask and then reads SENSORCAMERA3.
+        /// SENSORENABLEDMASK or the settings can't be read. For example, sensor 3 tests bit 3, of value
+        /// 8, in the mask and then reads SENSORCAMERA3.
         /// </summary>
         private int GetCameraOfSensor(int nSensor)
         {
