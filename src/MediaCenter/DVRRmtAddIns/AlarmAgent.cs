@@ -270,6 +270,7 @@ namespace MediaCenter.DVRRmtAddIns
                                     // stream has nothing to read.
                                     Thread.Sleep(100);
                                 }
+                                client.Close();
                             }
                             Thread.Sleep(100);
                         }
