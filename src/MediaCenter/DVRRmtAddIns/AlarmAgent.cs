@@ -113,6 +113,7 @@ namespace MediaCenter.DVRRmtAddIns
                     nCamera = -1;
                 }
 
+                regKeyDVRRmtSettings.Close();
                 return nCamera;
             }
             catch (System.Exception)
