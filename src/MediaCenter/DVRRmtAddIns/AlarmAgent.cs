@@ -278,6 +278,10 @@ namespace MediaCenter.DVRRmtAddIns
                     }
                     listener.Stop();
                 }
+                catch (SocketException se)
+                {
+                    Alert(se.Message);
+                }
                 catch (Exception)
                 {
                 }
